@@ -185,19 +185,18 @@ namespace MetaClean.Messaging.Attachments
                         {
                             string[] domainsTmp;
                             domainsTmp = kvp.Value.Split(',');
-                            // Split always returns at least one element, so this branch never runs
-                            // and semicolon-separated lists stay as a single entry.
-                            if (domainsTmp.Length == 0)
+                            // A value with no comma is split at semicolons instead.
+                            if (domainsTmp.Length == 1)
                             {
                                 domainsTmp = kvp.Value.Split(';');
                             }
                             for (int i = 0; i < domainsTmp.Length; i++)
                             {
                                 string domainTmp = domainsTmp[i].ToLower().Trim();
-                                // A blank or dot-less entry stops reading the rest of that list,
-                                // but entries already added are kept. Example:
-                                // "a.example,,b.example" keeps only a.example.
-                                if (domainTmp == null || domainTmp.Length == 0 || !domainTmp.Contains("."))
+                                // A blank entry stops reading the rest of that list, but entries
+                                // already added are kept. Example: "a.example,,b.example" keeps
+                                // only a.example. A dot-less entry is skipped below.
+                                if (domainTmp == null || domainTmp.Length == 0)
                                 {
                                     MyGlobals.WriteLog("Reject configuration due to an incomplete entry. domain or address missing: " + domainTmp, false);
                                     break;
