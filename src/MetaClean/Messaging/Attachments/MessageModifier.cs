@@ -96,8 +96,7 @@ namespace MetaClean.Messaging.Attachments
 
                             if(stream != null && stream.Length > 0)
                             {
-                                test = new byte[stream.Length];
-                                stream.Read(test, 0, test.Length);
+                                test = new BinaryReader(stream).ReadBytes((int)stream.Length);
                                 MyGlobals.WriteLog("Fichero creado en: " + newFileName + " Tamaño fichero original: " + (test.Length / 1024).ToString() + " KB");
                                 fstream.Write(test, 0, test.Length);
                                 fstream.Flush();
@@ -150,6 +149,14 @@ namespace MetaClean.Messaging.Attachments
         {
             string root = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             return Path.GetFullPath(path).StartsWith(root, StringComparison.OrdinalIgnoreCase);
+        }
+
+        // True when the line reports the file itself with that result: the name starts the line or follows a folder
+        // separator or a space, so a longer name that ends with it (old_report.pdf for report.pdf) does not count.
+        private static bool ReportsFile(string line, string fileName, string result)
+        {
+            int index = line.IndexOf(fileName + " :::: " + result, StringComparison.Ordinal);
+            return index == 0 || (index > 0 && "\\/ ".IndexOf(line[index - 1]) >= 0);
         }
 
         private Boolean processAttachments(MailItem mailItem)
@@ -312,9 +319,9 @@ namespace MetaClean.Messaging.Attachments
                         for (int i = 0; i < attachments.Count; i++)
                         {
                             Attachment attachment = attachments[i];
-                            string originalFilename = attachment.FileName.ToString();
+                            string originalFilename = attachment.FileName;
 
-                            if (attachment != null && line.Contains(originalFilename + " :::: SuccessfulDlpWarning"))
+                            if (originalFilename != null && ReportsFile(line, originalFilename, "SuccessfulDlpWarning"))
                             {
                                 MyGlobals.WriteLog("There has been an attempt to leak sensitive information through the file: "
                                     + originalFilename + " :::: emailUser :::: " + emailSender, false);
@@ -323,7 +330,7 @@ namespace MetaClean.Messaging.Attachments
                                 attachments.Remove(attachment);
                                 break;
                             }
-                            else if (attachment != null && line.Contains(originalFilename + " :::: Successful"))
+                            else if (originalFilename != null && ReportsFile(line, originalFilename, "Successful"))
                             {
                                 var replacementFile = Path.Combine(tempDir, originalFilename);
 
