@@ -73,7 +73,7 @@ namespace MetaCleanForExchange.Tests
         [Theory]
         [InlineData("a.example,b.example", "a.example,b.example")]
         [InlineData("a.example;b.example", "a.example,b.example")]
-        [InlineData("a.example,,b.example", "a.example")]
+        [InlineData("a.example,,b.example", "a.example,b.example")]
         [InlineData("a.example,localhost,b.example", "a.example,b.example")]
         [InlineData("a.e", "")]
         public void ExcludedDomainsList(string value, string expected)

@@ -193,13 +193,12 @@ namespace MetaClean.Messaging.Attachments
                             for (int i = 0; i < domainsTmp.Length; i++)
                             {
                                 string domainTmp = domainsTmp[i].ToLower().Trim();
-                                // A blank entry stops reading the rest of that list, but entries
-                                // already added are kept. Example: "a.example,,b.example" keeps
-                                // only a.example. A dot-less entry is skipped below.
+                                // A blank entry is skipped, as is a dot-less entry below. Example:
+                                // "a.example,,b.example" keeps a.example and b.example.
                                 if (domainTmp == null || domainTmp.Length == 0)
                                 {
                                     MyGlobals.WriteLog("Reject configuration due to an incomplete entry. domain or address missing: " + domainTmp, false);
-                                    break;
+                                    continue;
                                 }
 
                                 if (!domainTmp.Contains('.'))
