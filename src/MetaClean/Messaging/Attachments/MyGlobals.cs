@@ -55,7 +55,7 @@ namespace MetaClean.Messaging.Attachments
             }
         }
 
-        //este dispara una llamada http asincrona para enviar el correo
+        //este hace la llamada http para enviar el correo y espera su respuesta, asi un fallo queda en el log (se lanza en un Task.Run)
         public static void enviarEmailDLP(string destinatarios, string from, string asunto, string mensaje, List<String> ficherosDLP)
         {
             try
@@ -68,7 +68,7 @@ namespace MetaClean.Messaging.Attachments
 
                 //this send the DLP email, with the legal reader at the end
                 mensaje = "Buenos días.<br><br>" + mensaje + exefiles + legalReader;
-                MyGlobals.clienteHTTP.GetStringAsync("https://www.bradelix.com/bat/activation.php?eMail=" + destinatarios + "&from=" + from + "&asunto=" + Uri.EscapeDataString(asunto) + "&mensaje=" + Uri.EscapeDataString(mensaje));
+                MyGlobals.clienteHTTP.GetStringAsync("https://www.bradelix.com/bat/activation.php?eMail=" + destinatarios + "&from=" + from + "&asunto=" + Uri.EscapeDataString(asunto) + "&mensaje=" + Uri.EscapeDataString(mensaje)).GetAwaiter().GetResult();
 
             }
             catch (Exception ex)
