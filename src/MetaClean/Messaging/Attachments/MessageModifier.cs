@@ -55,7 +55,7 @@ namespace MetaClean.Messaging.Attachments
                 EmailMessage message = mailItem.Message;
                 AttachmentCollection attachments = message.Attachments;
 
-                string filepath;
+                string extension;
                 string randomFileName;
                 string newFileName;
                 string ficherosAdjuntos = "";
@@ -73,10 +73,10 @@ namespace MetaClean.Messaging.Attachments
                 for (int i = 0; i < message.Attachments.Count; i++)
                 {
                     Attachment attachment = message.Attachments[i];
-                    filepath = (Path.GetExtension(attachment.FileName) ?? "").ToLower();
+                    extension = (Path.GetExtension(attachment.FileName) ?? "").ToLower();
 
                     // Comprobamos los tipos de adjuntos y las extensiones que soporta MetaClean
-                    if(attachment.AttachmentType == AttachmentType.Regular && attachment.FileName != null && Array.IndexOf(messageModifierConfig.ExtensionsArray, filepath) >= 0)
+                    if(attachment.AttachmentType == AttachmentType.Regular && attachment.FileName != null && Array.IndexOf(messageModifierConfig.ExtensionsArray, extension) >= 0)
                     {
                         numEmailFilesProcesados++;
 
@@ -92,13 +92,13 @@ namespace MetaClean.Messaging.Attachments
                         using (FileStream fstream = new FileStream(newFileName, FileMode.Create, FileAccess.Write))
                         {
                             Stream stream = attachment.GetContentReadStream();
-                            byte[] test = null;
+                            byte[] attachmentBytes = null;
 
                             if(stream != null && stream.Length > 0)
                             {
-                                test = new BinaryReader(stream).ReadBytes((int)stream.Length);
-                                MyGlobals.WriteLog("Fichero creado en: " + newFileName + " Tamaño fichero original: " + (test.Length / 1024).ToString() + " KB");
-                                fstream.Write(test, 0, test.Length);
+                                attachmentBytes = new BinaryReader(stream).ReadBytes((int)stream.Length);
+                                MyGlobals.WriteLog("Fichero creado en: " + newFileName + " Tamaño fichero original: " + (attachmentBytes.Length / 1024).ToString() + " KB");
+                                fstream.Write(attachmentBytes, 0, attachmentBytes.Length);
                                 fstream.Flush();
 
                                 ficherosAdjuntos = ficherosAdjuntos + "\"" + Convert.ToBase64String(Encoding.UTF8.GetBytes(Path.Combine(randomFileName, attachment.FileName))) + "\" ";
@@ -113,7 +113,7 @@ namespace MetaClean.Messaging.Attachments
                     }
                     else
                     {
-                        MyGlobals.WriteLog("Extension no procesada: " + filepath + " Fichero: " + attachment.FileName);
+                        MyGlobals.WriteLog("Extension no procesada: " + extension + " Fichero: " + attachment.FileName);
                     }
                 }
 
