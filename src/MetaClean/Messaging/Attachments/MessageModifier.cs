@@ -254,7 +254,7 @@ namespace MetaClean.Messaging.Attachments
         {
             string destinatariosEmail;
             // Reads the settings from the configuration file and launches metaclean
-            string protectPdfSigned = messageModifierConfig.ProtectPDFSigned.ToLower().ToString();
+            string protectPdfSigned = messageModifierConfig.ProtectPDFSigned.ToLower();
             string convierteDocumentos = " f.Rt{GTrep}-#ds.";//"true" o "false" si rellenamos "true" saltara un error porque lo 'toma' como fichero de email a procesar
             string metadata = messageModifierConfig.RemoveMetadata;
             string type = messageModifierConfig.FileType;
