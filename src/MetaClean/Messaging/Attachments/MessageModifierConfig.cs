@@ -183,8 +183,7 @@ namespace MetaClean.Messaging.Attachments
                         // key stays empty.
                         if (kvp.Value.Trim().Length > 3)
                         {
-                            string[] domainsTmp;
-                            domainsTmp = kvp.Value.Split(',');
+                            string[] domainsTmp = kvp.Value.Split(',');
                             // A value with no comma is split at semicolons instead.
                             if (domainsTmp.Length == 1)
                             {
@@ -339,7 +338,7 @@ namespace MetaClean.Messaging.Attachments
                     if (kvp.Key.ToLower().Equals("debugenabled"))
                     {
                         Interlocked.Exchange(ref debugEnabled, kvp.Value.ToLower().Equals("true") ? "true" : "false");
-                        MyGlobals.debugOn = kvp.Value.ToLower().Equals("true") ? true : false;
+                        MyGlobals.debugOn = kvp.Value.ToLower().Equals("true");
                         MyGlobals.WriteLog("MetaClean Debug-On: " + kvp.Value, false);
                     }
 
